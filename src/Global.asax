@@ -1,0 +1,1 @@
+<%@ Application Inherits="ExtMVCOne.MvcApplication" Language="C#" %>
