@@ -103,6 +103,8 @@ namespace ExtMVCOne.Tests {
             Directory.CreateDirectory(this.server.Upload($"/{this.name}/c"));
             File.WriteAllText(this.server.Upload($"/{this.name}/c/f.txt"), "f");
 
+            Assert.False((Boolean)this.server.Post("Delete", "/", "")["success"]);
+            Assert.True(File.Exists(this.server.Upload($"/{this.name}/c/f.txt")));
             Assert.True((Boolean)this.server.Post("Delete", "/", this.name)["success"]);
             Assert.False(Directory.Exists(this.server.Upload($"/{this.name}")));
         }
