@@ -94,7 +94,7 @@ namespace ExtMVCOne.Controllers {
                         } else if (Directory.Exists(folderPath + text)) {
                             msg = "目录已经存在";
                         } else {
-                            DirectoryInfo newFolder = Directory.CreateDirectory(folderPath + text);
+                            Directory.CreateDirectory(folderPath + text);
                             // The posted record is echoed back with its new id, e.g. parentId
                             // "/a/" plus text "b" gives "/a/b/".
                             jObject["id"] = id + text + "/";
