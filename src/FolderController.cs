@@ -82,11 +82,11 @@ namespace ExtMVCOne.Controllers {
                         // Only the first record is used, and a non-object element throws an
                         // InvalidCastException that is reported as the message.
                         JObject jObject = (JObject)convertData[0];
-                        String id = (String)jObject["parentId"];
+                        String parentId = (String)jObject["parentId"];
                         String text = (String)jObject["text"];
                         // parentId is expected to end with "/", because text is appended directly
                         // to the mapped path without a separator.
-                        String folderPath = this.Server.MapPath(this.root + id);
+                        String folderPath = this.Server.MapPath(this.root + parentId);
                         // The check runs on the full target path, so a text value containing ".."
                         // cannot escape the root.
                         if (!this.IsInRoot(folderPath + text)) {
@@ -97,7 +97,7 @@ namespace ExtMVCOne.Controllers {
                             Directory.CreateDirectory(folderPath + text);
                             // The posted record is echoed back with its new id, e.g. parentId
                             // "/a/" plus text "b" gives "/a/b/".
-                            jObject["id"] = id + text + "/";
+                            jObject["id"] = parentId + text + "/";
                             success = true;
                         }
                     } else {
@@ -126,9 +126,9 @@ namespace ExtMVCOne.Controllers {
                     convertData = JArray.Parse(postData);
                     if (convertData.Count > 0) {
                         JObject jObject = (JObject)convertData[0];
-                        String id = (String)jObject["parentId"];
+                        String parentId = (String)jObject["parentId"];
                         String text = (String)jObject["text"];
-                        String folderPath = this.Server.MapPath(this.root + id);
+                        String folderPath = this.Server.MapPath(this.root + parentId);
                         // The target's parent must lie in the root too, so the upload root
                         // itself is never deleted.
                         if (!this.IsInRoot(folderPath + text) || !this.IsInRoot(Path.Combine(folderPath + text, ".."))) {
