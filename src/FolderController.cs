@@ -129,9 +129,9 @@ namespace ExtMVCOne.Controllers {
                         String parentId = (String)jObject["parentId"];
                         String text = (String)jObject["text"];
                         String folderPath = this.Server.MapPath(this.root + parentId);
-                        // The target's parent must lie in the root too, so the upload root
-                        // itself is never deleted.
-                        if (!this.IsInRoot(folderPath + text) || !this.IsInRoot(Path.Combine(folderPath + text, ".."))) {
+                        // The target's parent must lie in the root, so the target lies strictly
+                        // below it and the upload root itself is never deleted.
+                        if (!this.IsInRoot(Path.Combine(folderPath + text, ".."))) {
                             msg = "错误的提交数据。";
                         } else if (Directory.Exists(folderPath + text)) {
                             // The true argument makes the delete recursive, removing all files and
